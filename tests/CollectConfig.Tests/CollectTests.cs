@@ -45,7 +45,7 @@ namespace CollectConfig.Tests
     [Fact]
     public void ServerInfoAndDatabaseDataAreCollected()
     {
-      var imagePath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\FlexServer", "ImagePath", null);
+      var imagePath = typeof(ADODB.Connection).Assembly.Location;
       var licenses = Path.Combine(Path.GetDirectoryName(imagePath), "Licenses");
       Directory.CreateDirectory(licenses);
       File.WriteAllText(Path.Combine(licenses, "a.lic"), "<License><Owner>Test</Owner></License>");
@@ -54,7 +54,9 @@ namespace CollectConfig.Tests
       TestSupport.FillDatabase();
       try
       {
-        var server = TestSupport.CollectServer();
+        XElement server = null;
+        TestSupport.WithRegistry(() => server = TestSupport.CollectServer(),
+          @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\FlexServer", "ImagePath", imagePath);
         Assert.Equal(imagePath, (string)server.Element("ImagePath"));
         Assert.True((bool)server.Element("ServerExists"));
         Assert.NotEmpty((string)server.Element("ProductVersion"));
@@ -81,8 +83,7 @@ namespace CollectConfig.Tests
       finally
       {
         Environment.SetEnvironmentVariable("FTCHIPID_DEVICES", null);
-        File.Delete(Path.Combine(licenses, "a.lic"));
-        File.Delete(Path.Combine(licenses, "b.lic"));
+        Directory.Delete(licenses, true);
       }
     }
 
