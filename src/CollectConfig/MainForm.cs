@@ -395,7 +395,7 @@ namespace CollectConfig
       var dbdc = new XElement("DeviceCount");
       try
       {
-        var r = GetStaticRecordset(cs.Value, String.Format(@"select count(*) from devices where parent_sid = {0}{0} or parent_sid is null and type_id in (6, 7, 22, 28, 29, 40, 48, 49, 64, 76, 90, 220, 221, 222, 223, 224, 226, 227, 228)", ql));
+        var r = GetStaticRecordset(cs.Value, String.Format(@"select count(*) from devices where (parent_sid = {0}{0} or parent_sid is null) and type_id in (6, 7, 22, 28, 29, 40, 48, 49, 64, 76, 90, 220, 221, 222, 223, 224, 226, 227, 228)", ql));
         dbdc.Value = r.Fields[0].Value.ToString();
         r.Close();
       }
@@ -407,7 +407,7 @@ namespace CollectConfig
       var dtypec = new XElement("TypeCount");
       try
       {
-        var r = GetStaticRecordset(cs.Value, String.Format(@"select type_id, count(*) as typenum from devices where parent_sid = {0}{0} or parent_sid is null and type_id in (6, 7, 22, 28, 29, 40, 48, 49, 64, 76, 90, 220, 221, 222, 223, 224, 226, 227, 228) group by type_id", ql));
+        var r = GetStaticRecordset(cs.Value, String.Format(@"select type_id, count(*) as typenum from devices where (parent_sid = {0}{0} or parent_sid is null) and type_id in (6, 7, 22, 28, 29, 40, 48, 49, 64, 76, 90, 220, 221, 222, 223, 224, 226, 227, 228) group by type_id", ql));
         while (!r.EOF)
         {
           var dt = new XElement("Type");
@@ -532,7 +532,7 @@ namespace CollectConfig
       }
       dbdata.Add(ddevs);
       serv.Add(dbdata);
-      if (deepasked)
+      if (DeepCheckBox.Checked)
       {
         var online = new XElement("OnlineScan");
         try
@@ -553,9 +553,11 @@ namespace CollectConfig
                 {
                   try
                   {
-                    Ping ping = new Ping();
-                    PingReply reply = ping.Send(ipa);
-                    act.Value = (reply.Status == IPStatus.Success).ToString();
+                    using (Ping ping = new Ping())
+                    {
+                      PingReply reply = ping.Send(ipa);
+                      act.Value = (reply.Status == IPStatus.Success).ToString();
+                    }
                   }
                   catch (Exception xe)
                   {

@@ -156,6 +156,14 @@ namespace CollectConfig.Tests
       Assert.All(devices, d => Assert.NotEmpty(d.Element("Text").Value));
       Assert.Equal(new[] { "1=30", "2=auto" }, devices[0].Elements("Param").Select(p => p.Element("TYPE_ID").Value + "=" + p.Element("PARAM_VALUE").Value));
       Assert.Equal(new[] { "1=15" }, devices[1].Elements("Param").Select(p => p.Element("TYPE_ID").Value + "=" + p.Element("PARAM_VALUE").Value));
+      server = TestSupport.CollectServer(form =>
+      {
+        TestSupport.Answer("Yes");
+        var deep = TestSupport.Field<CheckBox>(form, "DeepCheckBox");
+        deep.Checked = true;
+        deep.Checked = false;
+      });
+      Assert.Null(server.Element("OnlineScan"));
     }
   }
 }
