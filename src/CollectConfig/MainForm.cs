@@ -270,43 +270,43 @@ namespace CollectConfig
         }
       }
       serv.Add(cs);
-      var laic = new XElement("Licenses");
+      var lics = new XElement("Licenses");
       try
       {
-        var laics = Directory.GetFiles(oip.Value.Substring(0, oip.Value.LastIndexOf(Path.DirectorySeparatorChar)) + Path.DirectorySeparatorChar + "Licenses");
-        foreach (var lab in laics)
+        var files = Directory.GetFiles(oip.Value.Substring(0, oip.Value.LastIndexOf(Path.DirectorySeparatorChar)) + Path.DirectorySeparatorChar + "Licenses");
+        foreach (var file in files)
         {
-          var la = new XElement("License");
+          var lic = new XElement("License");
           try
           {
-            la.Add(new XElement("Path", lab));
-            la.Add(XElement.Load(lab));
+            lic.Add(new XElement("Path", file));
+            lic.Add(XElement.Load(file));
           }
           catch (Exception xe)
           {
-            la.Value = xe.Message;
+            lic.Value = xe.Message;
           }
-          laic.Add(la);
+          lics.Add(lic);
         }
       }
       catch (Exception xe)
       {
-        laic.Value = xe.Message;
+        lics.Value = xe.Message;
       }
-      serv.Add(laic);
+      serv.Add(lics);
       XElement keyz = new XElement("Keys");
       try
       {
-        var ogNo = 0;
-        ChipID.GetNumDevices(ref ogNo);
-        for (int i = 0; i < ogNo; i++)
+        var count = 0;
+        ChipID.GetNumDevices(ref count);
+        for (int i = 0; i < count; i++)
         {
           var key = new XElement("Key");
           try
           {
-            var ogk = 0;
-            ChipID.GetDeviceChipID(i, ref ogk);
-            key.Value = ((UInt32)ogk).ToString();
+            var chipid = 0;
+            ChipID.GetDeviceChipID(i, ref chipid);
+            key.Value = ((UInt32)chipid).ToString();
           }
           catch (Exception xe)
           {
