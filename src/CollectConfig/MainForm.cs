@@ -435,16 +435,16 @@ namespace CollectConfig
         var r = GetStaticRecordset(cs.Value, @"SELECT SID, NAME, DESCRIPTION FROM COMPUTERS");
         while (!r.EOF)
         {
-          var dev = new XElement("Computer");
+          var comp = new XElement("Computer");
           try
           {
-            dev.Add(new XElement("SID", r.Fields[0].Value), new XElement("Name", r.Fields[1].Value), new XElement("Description", r.Fields[2].Value));
+            comp.Add(new XElement("SID", r.Fields[0].Value), new XElement("Name", r.Fields[1].Value), new XElement("Description", r.Fields[2].Value));
           }
           catch (Exception xe)
           {
-            dev.Value = xe.Message;
+            comp.Value = xe.Message;
           }
-          dcomps.Add(dev);
+          dcomps.Add(comp);
           r.MoveNext();
         }
         r.Close();
@@ -460,16 +460,16 @@ namespace CollectConfig
         var r = GetStaticRecordset(cs.Value, @"SELECT COMPUTERS.SID, DEVICES.PORT_NAME FROM DEVICES INNER JOIN COMPUTERS ON DEVICES.COMPUTER_SID = COMPUTERS.SID GROUP BY COMPUTERS.SID, DEVICES.PORT_NAME HAVING (DEVICES.PORT_NAME IS NOT NULL) ORDER BY COMPUTERS.SID, DEVICES.PORT_NAME");
         while (!r.EOF)
         {
-          var dev = new XElement("Port");
+          var port = new XElement("Port");
           try
           {
-            dev.Add(new XElement("Computer", r.Fields[0].Value), new XElement("PortName", r.Fields[1].Value));
+            port.Add(new XElement("Computer", r.Fields[0].Value), new XElement("PortName", r.Fields[1].Value));
           }
           catch (Exception xe)
           {
-            dev.Value = xe.Message;
+            port.Value = xe.Message;
           }
-          dports.Add(dev);
+          dports.Add(port);
           r.MoveNext();
         }
         r.Close();
@@ -485,17 +485,17 @@ namespace CollectConfig
         var r = GetStaticRecordset(cs.Value, @"SELECT ID, TITLE FROM DEVICE_TYPES");
         while (!r.EOF)
         {
-          var dev = new XElement("Type");
+          var dt = new XElement("Type");
           try
           {
             foreach (ADODB.Field f in r.Fields)
-              dev.Add(new XElement(f.Name, f.Value));
+              dt.Add(new XElement(f.Name, f.Value));
           }
           catch (Exception xe)
           {
-            dev.Value = xe.Message;
+            dt.Value = xe.Message;
           }
-          dtypes.Add(dev);
+          dtypes.Add(dt);
           r.MoveNext();
         }
         r.Close();
@@ -537,15 +537,15 @@ namespace CollectConfig
         var online = new XElement("OnlineScan");
         try
         {
-          var ath = new XElement("Ports");
+          var ports = new XElement("Ports");
           try
           {
             foreach (var p in dports.Elements())
             {
-              var dst = new XElement("Port");
+              var port = new XElement("Port");
               try
               {
-                dst.Add(p.Element("Computer"), p.Element("PortName"));
+                port.Add(p.Element("Computer"), p.Element("PortName"));
                 var act = new XElement("ActiveIP");
                 var adr = p.Element("PortName").Value.Split(':')[0];
                 IPAddress ipa;
@@ -568,20 +568,20 @@ namespace CollectConfig
                 {
                   act.Value = false.ToString();
                 }
-                dst.Add(act);
+                port.Add(act);
               }
               catch (Exception xe)
               {
-                dst.Value = xe.Message;
+                port.Value = xe.Message;
               }
-              ath.Add(dst);
+              ports.Add(port);
             }
           }
           catch (Exception xe)
           {
-            ath.Value = xe.Message;
+            ports.Value = xe.Message;
           }
-          online.Add(ath);
+          online.Add(ports);
           if (ddevs.HasElements)
           {
             var helper = new FlexConnectionHelper();
@@ -608,17 +608,17 @@ namespace CollectConfig
               var r = GetStaticRecordset(cs.Value, @"SELECT ID, NAME FROM DEVICE_PARAM_TYPES");
               while (!r.EOF)
               {
-                var dev = new XElement("ParamType");
+                var pt = new XElement("ParamType");
                 try
                 {
                   foreach (ADODB.Field f in r.Fields)
-                    dev.Add(new XElement(f.Name, f.Value));
+                    pt.Add(new XElement(f.Name, f.Value));
                 }
                 catch (Exception xe)
                 {
-                  dev.Value = xe.Message;
+                  pt.Value = xe.Message;
                 }
-                ptyp.Add(dev);
+                ptyp.Add(pt);
                 r.MoveNext();
               }
               r.Close();
@@ -763,31 +763,31 @@ namespace CollectConfig
       {
         mach.Add(new XElement("Error", xe.Message));
       }
-      XElement ci1 = new XElement("Processors");
+      XElement procs = new XElement("Processors");
       try
       {
         using (var s = new ManagementObjectSearcher("select * from Win32_Processor"))
         {
           foreach (ManagementObject mo in s.Get())
           {
-            XElement rp = new XElement(mo["DeviceID"].ToString());
+            XElement proc = new XElement(mo["DeviceID"].ToString());
             try
             {
-              rp.Add(new XElement("Name", mo["Name"]), new XElement("NumberOfCores", mo["NumberOfCores"]), new XElement("NumberOfLogicalProcessors", mo["NumberOfLogicalProcessors"]), new XElement("MaxClockSpeed", mo["MaxClockSpeed"]), new XElement("CurrentClockSpeed", mo["CurrentClockSpeed"]), new XElement("LoadPercentage", mo["LoadPercentage"]));
+              proc.Add(new XElement("Name", mo["Name"]), new XElement("NumberOfCores", mo["NumberOfCores"]), new XElement("NumberOfLogicalProcessors", mo["NumberOfLogicalProcessors"]), new XElement("MaxClockSpeed", mo["MaxClockSpeed"]), new XElement("CurrentClockSpeed", mo["CurrentClockSpeed"]), new XElement("LoadPercentage", mo["LoadPercentage"]));
             }
             catch (Exception xe)
             {
-              rp.Add(new XElement("Error", xe.Message));
+              proc.Add(new XElement("Error", xe.Message));
             }
-            ci1.Add(rp);
+            procs.Add(proc);
           }
         }
       }
       catch (Exception xe)
       {
-        ci1.Add(new XElement("Error", xe.Message));
+        procs.Add(new XElement("Error", xe.Message));
       }
-      mach.Add(ci1);
+      mach.Add(procs);
       XElement mem = new XElement("Memory");
       try
       {
