@@ -260,7 +260,7 @@ namespace CollectConfig
         try
         {
           var csv = ReadRegistryAsString(RegistryHive.LocalMachine, k, "ConnectionString");
-          OleDbConnectionStringBuilder csb = new OleDbConnectionStringBuilder(csv);
+          new OleDbConnectionStringBuilder(csv);
           cs.Value = csv;
           break;
         }
