@@ -96,14 +96,18 @@ namespace CollectConfig.Tests
       var form = new MainForm();
       Thread worker = null;
       string collecting = null;
-      TestSupport.Run(form, delegate
-      {
-        var button = TestSupport.Field<Button>(form, "CollectButton");
-        button.PerformClick();
-        collecting = button.Text;
-        worker = TestSupport.Field<Thread>(form, "collector");
-        button.PerformClick();
-      }, () => true);
+      // Mono reads the registry under a lock on its KeyHandler type: holding it, the collection waits at its
+      // first registry read, so the second click comes while the collection runs and before it saves.
+      lock (typeof(Microsoft.Win32.Registry).Assembly.GetType("Microsoft.Win32.KeyHandler"))
+        TestSupport.Run(form, delegate
+        {
+          var button = TestSupport.Field<Button>(form, "CollectButton");
+          button.PerformClick();
+          collecting = button.Text;
+          worker = TestSupport.Field<Thread>(form, "collector");
+          SpinWait.SpinUntil(() => (worker.ThreadState & ThreadState.WaitSleepJoin) != 0, 5000);
+          button.PerformClick();
+        }, () => true);
       Assert.Equal(Resources.InterruptString, collecting);
       Assert.True(worker.Join(5000));
       Assert.Null(TestSupport.Field<Thread>(form, "collector"));
